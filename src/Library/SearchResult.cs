@@ -1,0 +1,10 @@
+using System.Reflection;
+using System.Collections.Generic;
+
+namespace PriraTor.Connectors.Sage200.Library
+{
+    [Obfuscation(Exclude = true)]
+    public class SearchResult : Dictionary<string, object>
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System.Reflection;
+
+namespace PriraTor.Connectors.Sage200.Library.Types
+{
+    [Obfuscation(Exclude = true)]
+    internal class FieldInfo
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string Type { get; set; }
+    }
+}
