@@ -17,6 +17,7 @@ namespace PriraTor.Connectors.Sage200.Client.Actions
 	{
 		#region Constants
 
+		private const string ID = "";
 		private const string TABLE_NAME = "TableName";
 		private const string TABLE_JOINS = "TableJoins";
 		private const string LOOKUP_QUERY = "LookupQuery";
