@@ -123,9 +123,9 @@ namespace PriraTor.Connectors.Sage200.Client.Forms {
                 _tableFields = _session.GetTableFields(_tableName);
 
                 // Setup the search field selector
-                if (_searchFields.Length == 0)
+                if (_searchFields == null || _searchFields.Length == 0)
                 {
-                    // An empty array means every table field is searchable.
+                    // A null or empty array means every table field is searchable.
                     _searchFields = (from field in _tableFields select field.Name).ToArray();
                 }
                 // Keeps table field order, not the order of _searchFields. Names not found in the
@@ -139,9 +139,9 @@ namespace PriraTor.Connectors.Sage200.Client.Forms {
                 SearchField_ComboBox.ValueMember = "Name";
 
                 // Setup the display grid
-                if (_displayFields.Length== 0)
+                if (_displayFields == null || _displayFields.Length== 0)
                 {
-                    // An empty array means every table field is displayed.
+                    // A null or empty array means every table field is displayed.
                     _displayFields = (from field in _tableFields select field.Name).ToArray();
                 }
                 List_DataGridView.AutoGenerateColumns = false;
