@@ -85,6 +85,19 @@ namespace PriraTor.Connectors.Sage200.Tests
             return session.SearchTable(table_name, null, filter_query, columns, 0).ToList();
         }
 
+        /// <summary>
+        /// Changes the company's data directly, as another Sage 200 user would.
+        /// </summary>
+        public void Execute(string sql)
+        {
+            using (var connection = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(_dataFolder, "Demo Company.db")))
+            using (var command = new Mono.Data.Sqlite.SqliteCommand(sql, connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+        }
+
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("SAGE200_DATA", null);
