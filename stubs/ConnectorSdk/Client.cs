@@ -34,10 +34,8 @@ namespace PriraTor.Connectors.Sdk.Client
     public interface ISetting
     {
         string Id { get; }
-        string Name { get; }
         string Value { get; set; }
         bool Checked { get; }
-        string[] Items { get; }
     }
 
     public interface ISettings : IEnumerable<ISetting>

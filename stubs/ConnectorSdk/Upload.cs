@@ -21,7 +21,6 @@ namespace PriraTor.Connectors.Sdk.Client.Actions.Upload
 
     public interface IFieldSetDefinition
     {
-        string Name { get; }
         string TemplateName { get; }
         string[] AvailableFieldTypes { get; set; }
         bool AllowArbitraryFieldNameEntry { get; set; }
@@ -142,7 +141,7 @@ namespace PriraTor.Connectors.Sdk.Client.Actions.Upload
         }
 
         public IFieldSet Root { get; }
-        public string Name => Definition.Name;
+        public string Name => ((FieldSetDefinition)Definition).Name;
         public bool IsIgnored { get; set; }
         public IFieldSetDefinition Definition { get; }
         public FieldCollection BuiltinFields { get; } = new FieldCollection();
