@@ -119,8 +119,8 @@ namespace PriraTor.Connectors.Sage200.Library
         /// <returns>A list of Type objects.</returns>
         private IEnumerable<Type> GetPersistentObjectTypes()
         {
-            // Failures are logged, not thrown, so callers may get null when the first scan fails,
-            // or a partly filled list when it fails midway.
+            // Failures are logged, not thrown, so callers get null when a scan fails, and the next
+            // call scans again.
             try
             {
                 // The scan runs once per session; later calls reuse the cached list.
@@ -156,6 +156,7 @@ namespace PriraTor.Connectors.Sage200.Library
             catch (Exception ex)
             {
                 Context.LogException(LogLevel.Error, ex);
+                _persistentObjectTypes = null;
             }
             return _persistentObjectTypes;
         }

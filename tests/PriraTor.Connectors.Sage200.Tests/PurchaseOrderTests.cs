@@ -103,6 +103,39 @@ namespace PriraTor.Connectors.Sage200.Tests
         }
 
         [Fact]
+        public void Invoice_GivesEachItemItsOwnOrderLine()
+        {
+            using (var host = new TestHost())
+            {
+                Assert.Equal(ActionResult.Success, host.Upload("ReceivePurchaseOrderItems", "Supplier Code=SUP001", "Supplier GRN=SO-1",
+                    "Invoice Lines/Line[1]/Order No=0000000004", "Invoice Lines/Line[1]/Item Code=PAPER001", "Invoice Lines/Line[1]/Receive Quantity=5",
+                    "Invoice Lines/Line[2]/Order No=0000000004", "Invoice Lines/Line[2]/Item Code=PAPER001", "Invoice Lines/Line[2]/Receive Quantity=8"));
+
+                Assert.Equal(ActionResult.Success, host.Upload("InvoicePurchaseOrderItems", "Supplier Code=SUP001", "Reference=SO-INV-1",
+                    "Invoice Lines/Line[1]/Order No=0000000004", "Invoice Lines/Line[1]/Item Code=PAPER001", "Invoice Lines/Line[1]/Invoice Quantity=5", "Invoice Lines/Line[1]/Supplier GRN=SO-1",
+                    "Invoice Lines/Line[2]/Order No=0000000004", "Invoice Lines/Line[2]/Item Code=PAPER001", "Invoice Lines/Line[2]/Invoice Quantity=8", "Invoice Lines/Line[2]/Supplier GRN=SO-1"));
+                Assert.Equal(new[] { "5", "8" }, new[] { 6, 7 }.Select(line_id => Quantity(host, line_id, "InvoicedQuantity")));
+            }
+        }
+
+        [Fact]
+        public void Invoice_MatchesAFreeTextLineByItsDescription()
+        {
+            using (var host = new TestHost())
+            {
+                host.Session();
+                host.Execute("INSERT INTO POPOrderReturnLine VALUES (8, 1, 2, NULL, 'Installation', NULL, 0, 0, 40.00, 1, 0, 0)");
+                Assert.Equal(ActionResult.Success, host.Upload("ReceivePurchaseOrderItems", "Supplier Code=CON001", "Supplier GRN=DN-2",
+                    "Invoice Lines/Line[1]/Order No=0000000001", "Invoice Lines/Line[1]/Description=Delivery charge", "Invoice Lines/Line[1]/Receive Quantity=1",
+                    "Invoice Lines/Line[2]/Order No=0000000001", "Invoice Lines/Line[2]/Description=Installation", "Invoice Lines/Line[2]/Receive Quantity=1"));
+
+                Assert.Equal(ActionResult.Success, host.Upload("InvoicePurchaseOrderItems", "Supplier Code=CON001", "Reference=INV-10",
+                    "Invoice Lines/Line[1]/Order No=0000000001", "Invoice Lines/Line[1]/Description=Installation", "Invoice Lines/Line[1]/Supplier GRN=DN-2"));
+                Assert.Equal(new[] { "0", "1" }, new[] { 3, 8 }.Select(line_id => Quantity(host, line_id, "InvoicedQuantity")));
+            }
+        }
+
+        [Fact]
         public void Invoice_NeedsNoGrnWhenTheCompanyDoesNotMatchToReceipts()
         {
             using (var host = new TestHost())

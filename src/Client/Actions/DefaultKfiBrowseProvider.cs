@@ -402,7 +402,7 @@ namespace PriraTor.Connectors.Sage200.Client.Actions
 						selected_items = results.ToArray();
 						if (results.Count() > 1 && !browse_options.DisplayAsList)
 						{
-							return ShowSearchForm(context, session, browse_options, null, out selected_items);
+							return ShowSearchForm(context, session, browse_options, results, out selected_items);
 						}
 						return ActionResult.Success;
 				}

@@ -232,6 +232,9 @@ namespace PriraTor.Connectors.Sage200.Client.Forms {
             catch (Exception e)
             {
                 _context.LogException(LogLevel.DEBUG, e);
+                // Earlier results no longer answer the search, so none is left to confirm.
+                List_DataGridView.Rows.Clear();
+                UpdateOKButton();
             }
         }
 

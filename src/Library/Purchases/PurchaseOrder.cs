@@ -526,7 +526,8 @@ namespace PriraTor.Connectors.Sage200.Library.Purchases
 
 		/// <summary>
 		/// Selects each invoiced order line, sets its quantity and discounted unit price, and
-		/// selects the GRN line it is invoiced against. The first order line that matches is used.
+		/// selects the GRN line it is invoiced against. The first order line that matches and is not
+		/// already selected for another item is used.
 		/// </summary>
 		private void AdjustInvoiceOrderItems(POPInvCredItems order_items, List<InvoiceOrderItem> items_to_match)
 		{
@@ -540,6 +541,8 @@ namespace PriraTor.Connectors.Sage200.Library.Purchases
 			//
 			_session.Context.LogDebugMessage(LogLevel.DEBUG, "Matching invoice order items");
 
+			var matched_items = new HashSet<POPInvCredItem>();
+
 			foreach (var item_to_match in items_to_match)
 			{
 				//
@@ -551,7 +554,7 @@ namespace PriraTor.Connectors.Sage200.Library.Purchases
 				
 				foreach (POPInvCredItem item in order_items)
 				{
-					if (MatchInvoiceOrderItem(item_to_match, item))
+					if (!matched_items.Contains(item) && MatchInvoiceOrderItem(item_to_match, item))
 					{
 						order_item = item;
 						break;
@@ -569,6 +572,7 @@ namespace PriraTor.Connectors.Sage200.Library.Purchases
 				//
 				// Update matching order item
 				//
+				matched_items.Add(order_item);
 				SetProperty(order_item, "IsSelected", true);
 				SetProperty(order_item, "InvoiceCreditQuantity", item_to_match.Quantity);
 				SetProperty(order_item, "NewDiscountedUnitPrice", item_to_match.DiscountUnitPrice);
@@ -659,7 +663,7 @@ namespace PriraTor.Connectors.Sage200.Library.Purchases
 				//
 				// Items are for same stock code?
 				//
-				if (string.Equals(item_to_match.ItemCode, order_item.ItemCode, StringComparison.CurrentCultureIgnoreCase))
+				if (!string.IsNullOrEmpty(item_to_match.ItemCode) && string.Equals(item_to_match.ItemCode, order_item.ItemCode, StringComparison.CurrentCultureIgnoreCase))
 				{
 					_session.Context.LogDebugMessage(LogLevel.DEBUG, "POPInvCredItem matched by item code '" + order_item.ItemCode + "' on order no '" + item_to_match.OrderNo + "'");
 
@@ -669,7 +673,7 @@ namespace PriraTor.Connectors.Sage200.Library.Purchases
 				//
 				// Items are for same description?
 				//
-				else if (string.Equals(item_to_match.Description, order_item.ItemDescription, StringComparison.CurrentCultureIgnoreCase))
+				else if (!string.IsNullOrEmpty(item_to_match.Description) && string.Equals(item_to_match.Description, order_item.ItemDescription, StringComparison.CurrentCultureIgnoreCase))
 				{
 					_session.Context.LogDebugMessage(LogLevel.DEBUG, "POPInvCredItem matched by description '" + order_item.ItemDescription + "' on order no '" + item_to_match.OrderNo + "'");
 
